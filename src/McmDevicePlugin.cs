@@ -100,7 +100,7 @@ namespace ModbusCommanderWattsOn2Plugin {
         /// </summary>
         private void OpenFirmwareUpdater(ModbusCommanderApi api, object parameter = null) {
 
-            var form = new McmCardFirmwareUpdateForm();
+            var form = new FirmwareUpdateForm(api);
             api.AddWindow(form);
             form.Plugin = this;
             form.Operation = firmwareUpdater;

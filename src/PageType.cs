@@ -1,0 +1,10 @@
+namespace ModbusCommanderWattsOn2Plugin
+{
+	/// <summary>
+	/// The kind of a display page.
+	/// </summary>
+	public enum PageType
+	{
+		Registers
+	}
+}
