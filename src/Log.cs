@@ -83,16 +83,17 @@ namespace ModbusCommanderWattsOn2Plugin
 					ushort address = (ushort)(block.Address + index);
 
 					RegisterView v = FindView(address);
-					views.Add(v);
 					// A register with no view, or one whose view would run past the block's end,
 					// takes one column of one word shown as raw.
 					if(v == null || index + v.Register.Length > length)
 					{
+						views.Add(null);
 						index++;
 						stream.Write("Register " + address.ToString("X4"));
 					}
 					else
 					{
+						views.Add(v);
 						index += v.Register.Length;
 						if(v.Encoder is HasUnits && (v.Encoder as HasUnits).Units != "" && (v.Encoder as HasUnits).Units != null)
 							stream.Write(v.Label + " (" + (v.Encoder as HasUnits).Units.Trim() + ")");
