@@ -290,7 +290,7 @@ namespace ModbusCommanderWattsOn2Plugin {
 							foreach(var pair in rows) {
 								DataGridViewCell cell = table[i, pair.Value];
 								cell.Style.ForeColor = Color.DarkGray;
-								cell.Value = cell.Value.ToString().Trim() + "     ";
+								cell.Value = Convert.ToString(cell.Value).Trim() + "     ";
 								cell.ErrorText = exception.Message;
 							}
 						}

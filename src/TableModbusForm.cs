@@ -61,6 +61,7 @@ namespace ModbusCommanderWattsOn2Plugin {
 			// always hide selection
 			table.SelectionChanged += ((s, e) => table.ClearSelection());
 			table.ClearSelection();
+			table.CellPainting += Table_CellPainting;
 
 			return table;
 		}
@@ -233,9 +234,9 @@ namespace ModbusCommanderWattsOn2Plugin {
 							DataGridViewCell cell = table[i, pair.Value];
 							cell.Style.ForeColor = Color.DarkGray;
 							// Trailing spaces leave room for the error icon so it does not cover
-							// the text; Value must already be set for every tracked row or
-							// ToString throws.
-							cell.Value = cell.Value.ToString().Trim() + "     ";
+							// the text; a cell of a failed column that never held a value reads as
+							// empty.
+							cell.Value = Convert.ToString(cell.Value).Trim() + "     ";
 							cell.ErrorText = exception.Message;
 						}
 					}
