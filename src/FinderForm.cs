@@ -853,7 +853,7 @@ namespace ModbusCommanderWattsOn2Plugin
 			// Firmware
 			// 
 			this.Firmware.FillWeight = 11F;
-			this.Firmware.HeaderText = "Gateway";
+			this.Firmware.HeaderText = "Firmware";
 			this.Firmware.Name = "Firmware";
 			this.Firmware.ReadOnly = true;
 			// 
