@@ -9,7 +9,7 @@ namespace ModbusCommander.ViewEncoders
 {
 	public enum EngineeringUnitsOption { NoScaling, Automatic }
 
-	public enum DigitGroupingOption { NoDigitGrouping, DigitGrouping }
+	public enum DigitGroupingOption { NoDigitGrouping }
 
 	public interface HasUnits
 	{
@@ -69,7 +69,7 @@ namespace ModbusCommander.ViewEncoders
 				else if (Math.Abs(value) >= 1e6) { value /= 1e6; prefix = "M"; }
 				else if (Math.Abs(value) >= 1e3) { value /= 1e3; prefix = "k"; }
 			}
-			string text = value.ToString(DigitGrouping == DigitGroupingOption.DigitGrouping ? "#,0.###" : "0.###", CultureInfo.InvariantCulture);
+			string text = value.ToString("0.###", CultureInfo.InvariantCulture);
 			if (string.IsNullOrEmpty(Units) && prefix == "")
 				return text;
 			return text + " " + prefix + Units;
