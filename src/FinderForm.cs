@@ -273,6 +273,10 @@ namespace ModbusCommanderWattsOn2Plugin
 			{
 				ConnectButton_Click(this, new EventArgs());
 			}
+			else if (e.Control && e.KeyCode == Keys.N && table.SelectedRows.Count > 0)
+			{
+				ConfigureButton_Click(this, new EventArgs());
+			}
 			else
 			{
 				base.OnKeyDown(e);
@@ -313,9 +317,9 @@ namespace ModbusCommanderWattsOn2Plugin
 				return;
 			}
 			FinderTableEntry info = (FinderTableEntry)table.SelectedRows[0].Tag;
-			// The row index is read before the dialog opens, so the row removed afterwards is the
-			// one that was configured.
-			int count = table.CurrentCell.RowIndex;
+			// The selected row's index is read before the dialog opens, so the row removed
+			// afterwards is the one that was configured.
+			int count = table.SelectedRows[0].Index;
 			// Entries with missing fields cannot be configured, because the form would start from
 			// "(Unknown)" values.
 			if (info.Error != null && info.Error != "")

@@ -145,6 +145,33 @@ namespace ModbusCommanderWattsOn2Plugin.Tests
 			Assert.Equal("Plant Floor", applied.DocumentElement["wifi-ssid"].InnerText);
 		}
 
+		[Fact]
+		public void CtrlNConfiguresTheSelectedRowAndTakesOutThatRowNotTheCurrentCellsRow()
+		{
+			StartDevice("device1.xml", "127.0.0.2");
+			StartDevice("device2.xml", "127.0.0.3");
+			DataGridView table = Find(2);
+			FinderForm finder = api.Windows.OfType<FinderForm>().Single();
+			// As after a right-click on the other row: the current cell stays where it was.
+			table.CurrentCell = Row(table, "00:1E:C0:44:55:66").Cells[0];
+			Row(table, "00:1E:C0:11:22:33").Selected = true;
+			var confirm = new System.Windows.Forms.Timer { Interval = 50 };
+			confirm.Tick += (s, e) =>
+			{
+				foreach (FinderConfigForm form in Application.OpenForms.OfType<FinderConfigForm>().ToList())
+				{
+					form.nameTextBox.Text = "Roof";
+					form.okButton.PerformClick();
+				}
+			};
+			confirm.Start();
+			typeof(FinderForm).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(finder, new object[] { new KeyEventArgs(Keys.Control | Keys.N) });
+			confirm.Stop();
+			Pump(() => table.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells[1].Value == "Roof"));
+
+			Assert.Equal(new[] { "Roof", "Switchboard 2" }, table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[1].Value).OrderBy(n => n));
+		}
+
 		[Theory]
 		[InlineData("00:1E:C0:11:22:33", "127.0.0.2", null, "00:1E:C0:11:22:33", "127.0.0.9", null, true)]
 		[InlineData("00:1E:C0:11:22:33", "127.0.0.2", null, "00:1E:C0:44:55:66", "127.0.0.2", null, true)]
