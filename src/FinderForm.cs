@@ -335,12 +335,13 @@ namespace ModbusCommanderWattsOn2Plugin
 			string s = form.XML;
 			byte[] buf = new byte[2048];
 			int size;
-			// The buffer grows when the encoded text fills it exactly, so the zero terminator
-			// written at buf[size] still fits.
-			while ((size = Encoding.UTF8.GetBytes(s, 0, s.Length, buf, 0)) == buf.Length)
+			// The buffer grows until it holds the encoded text and the zero terminator written at
+			// buf[size].
+			while (Encoding.UTF8.GetByteCount(s) >= buf.Length)
 			{
 				buf = new byte[buf.Length * 2];
 			}
+			size = Encoding.UTF8.GetBytes(s, 0, s.Length, buf, 0);
 			buf[size] = 0;
 			// This goes to the universal broadcast instead of the device's IP, so it still reaches
 			// a device whose address is not on this host's subnet.
@@ -427,6 +428,7 @@ namespace ModbusCommanderWattsOn2Plugin
 				client.UDP.Close();
 			}
 			udpClients.Clear();
+			timer.Dispose();
 		}
 
 		private void Timer_Tick(object sender, EventArgs ev)
@@ -633,10 +635,14 @@ namespace ModbusCommanderWattsOn2Plugin
 								string[] values = info.ToFieldArray();
 								dataGridViewRow.SetValues(values);
 								row.Tag = info;
-								// ErrorText is only ever set here, never cleared.
+								// A complete reply clears the error of an earlier incomplete one.
 								if (info.Error != null && info.Error != "")
 								{
 									row.ErrorText = info.Error;
+								}
+								else
+								{
+									row.ErrorText = "";
 								}
 								break;
 							}

@@ -213,7 +213,7 @@ namespace ModbusCommanderWattsOn2Plugin
                         // Elapsed time counts from the last state change. Within that window each
                         // failure waits about 50 ms while still pumping window messages, and setup
                         // continues.
-                        if (DateTime.Now.Subtract(lastStateChangeTime).Seconds >= 20)
+                        if (DateTime.Now.Subtract(lastStateChangeTime).TotalSeconds >= 20)
                         {
                             UpdateStatus("Write to device failed.");
                             state = State.Idle;
@@ -231,7 +231,7 @@ namespace ModbusCommanderWattsOn2Plugin
                 case State.Updating:
                     if (write.State == RegisterWrite.WriteState.Failed)
                     {
-                        if (DateTime.Now.Subtract(lastStateChangeTime).Seconds >= 20)
+                        if (DateTime.Now.Subtract(lastStateChangeTime).TotalSeconds >= 20)
                         {
                             // Position 0 means the first packet of the image has not been
                             // acknowledged yet, while the device is erasing.
@@ -293,7 +293,7 @@ namespace ModbusCommanderWattsOn2Plugin
                 case State.Restarting:
                     if (write.State == RegisterWrite.WriteState.Failed)
                     {
-                        if (DateTime.Now.Subtract(lastStateChangeTime).Seconds >= 20)
+                        if (DateTime.Now.Subtract(lastStateChangeTime).TotalSeconds >= 20)
                         {
                             UpdateStatus("Write to device failed.");
                             state = State.Idle;
@@ -403,7 +403,7 @@ namespace ModbusCommanderWattsOn2Plugin
 					var result = data.GetData(settingUpStatusBlocks[0]);
 					// Status register 0x608 reading 2 is taken as the bootloader being up. Any
 					// other value is waited on for up to 10 seconds after setup began.
-					if (result[0] != 0x0002 && DateTime.Now.Subtract(lastStateChangeTime).Seconds >= 10) // Timeout in 10 sec
+					if (result[0] != 0x0002 && DateTime.Now.Subtract(lastStateChangeTime).TotalSeconds >= 10) // Timeout in 10 sec
 					{
 						UpdateStatus("Timed out waiting for Bootloader.");
 						state = State.Idle;
@@ -445,7 +445,7 @@ namespace ModbusCommanderWattsOn2Plugin
 						result = data.GetData(settingUpStatusBlocks[0]);
 						// Status 1 is taken as the device running firmware again. Any other value
 						// is waited on for up to 30 seconds after the reboot was requested.
-						if (result[0] != 0x0001 && DateTime.Now.Subtract(lastStateChangeTime).Seconds > 30) // Timeout in 30 sec
+						if (result[0] != 0x0001 && DateTime.Now.Subtract(lastStateChangeTime).TotalSeconds > 30) // Timeout in 30 sec
 						{
 							UpdateStatus("Timed out waiting for restart.");
 							state = State.Idle;
@@ -799,7 +799,17 @@ namespace ModbusCommanderWattsOn2Plugin
 		{
             // Read the firmware version info and set up internal variables.
             var success = ReadFileMetadata(index);
-			// If the read failed, we are correctly at the end of the list.
+			// A file that could not be read, or an image of unknown format, clears fileValid; the
+			// update stops there, with the device left in the bootloader.
+			if (!success && !fileValid)
+			{
+				UpdateStatus("Update failed: " + statusLabel.Text);
+				state = State.Idle;
+				lastStateChangeTime = DateTime.Now;
+				progressBar.Value = 0;
+				return;
+			}
+			// Otherwise a failed read means we are at the end of the list.
 			if (!success)
 			{
 				// Boot back into normal mode.

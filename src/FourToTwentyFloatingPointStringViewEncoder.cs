@@ -40,6 +40,9 @@ namespace ModbusCommanderWattsOn2Plugin {
                     throw new FormatException("Problem formatting " + value.ToString() + ": " + e.Message);
                 }
 
+            } else if (length == 4) {
+                // 64-bit values are decoded by the base encoder.
+                return base.Decode(values, offset, length);
             } else if (length == 1) {
                 throw new FormatException("16-bit floating-point views are not supported. Try setting the field length to 32 or 64 bits.");
             } else {

@@ -95,6 +95,25 @@ namespace ModbusCommanderWattsOn2Plugin.Tests
 			finally { form.Dispose(); File.Delete(path); }
 		}
 
+		[Fact]
+		public void ALaterImageOfUnknownFormatFailsTheUpdateAndLeavesTheDeviceInTheBootloader()
+		{
+			string path = Path.GetTempFileName();
+			WriteFile(path, 1, 130, 0x0200, 100, 200);
+			byte[] file = File.ReadAllBytes(path);
+			file[144] = 3;
+			File.WriteAllBytes(path, file);
+			var api = new ModbusCommanderApi(new Device());
+			var form = Open(api, 0x0200, path);
+			try
+			{
+				Run(api, form);
+				Assert.StartsWith("Update failed: Could not open firmware file", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
+				Assert.Equal(2, api.Device.Registers[0x0608]);
+			}
+			finally { form.Dispose(); File.Delete(path); }
+		}
+
 		[Theory]
 		[InlineData("missing")]
 		[InlineData("format")]

@@ -167,7 +167,7 @@ namespace ModbusCommanderWattsOn2Plugin.Tests
 		{
 			var encoder = new FourToTwentyFloatingPointStringViewEncoder();
 			Assert.StartsWith("16-bit", Assert.Throws<FormatException>(() => encoder.DecodeObject(new ushort[4], 0, 1)).Message);
-			Assert.StartsWith("Only 32-bit", Assert.Throws<FormatException>(() => encoder.DecodeObject(new ushort[4], 0, 4)).Message);
+			Assert.StartsWith("Only 32-bit", Assert.Throws<FormatException>(() => encoder.DecodeObject(new ushort[4], 0, 3)).Message);
 			Assert.Throws<ArgumentException>(() => new RegisterColumnDefinition(0x3000, 5, 2, 2));
 			Assert.Throws<ArgumentException>(() => new RegisterColumnDefinition(0x3000, 4, 3, 2));
 		}
