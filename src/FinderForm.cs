@@ -154,7 +154,7 @@ namespace ModbusCommanderWattsOn2Plugin
 
 		private Label label2;
 
-		private byte[] datagram = new byte[8]
+		private byte[] findCommand = new byte[8]
 		{
 			60,
 			102,
@@ -210,7 +210,7 @@ namespace ModbusCommanderWattsOn2Plugin
 			configureButton.Click += ConfigureButton_Click;
 			table.MouseClick += Table_MouseClick;
 			table.MouseDoubleClick += Table_MouseDoubleClick;
-			object[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+			NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 			foreach (NetworkInterface networkInterface in networkInterfaces)
 			{
 				IPInterfaceProperties properties = networkInterface.GetIPProperties();
@@ -226,22 +226,22 @@ namespace ModbusCommanderWattsOn2Plugin
 						FinderClient client = new FinderClient(addressInfo);
 						udpClients.Add(client);
 					}
-					catch (SocketException e3)
+					catch (SocketException e)
 					{
 						// This check depends on the wording of the OS error message, so it matches
 						// only where that text is in English.
-						if (e3.Message.StartsWith("Only one usage"))
+						if (e.Message.StartsWith("Only one usage"))
 						{
 							SetStatus("Another program is already using " + addressInfo.Address.ToString() + ":30139; unable to broadcast to this address");
 						}
-						else if (e3.SocketErrorCode != SocketError.AddressNotAvailable)
+						else if (e.SocketErrorCode != SocketError.AddressNotAvailable)
 						{
-							SetStatus(addressInfo.Address + ":30139: " + e3.Message);
+							SetStatus(addressInfo.Address + ":30139: " + e.Message);
 						}
 					}
-					catch (Exception e4)
+					catch (Exception ex)
 					{
-						SetStatus(addressInfo.Address + ":30139: " + e4.Message);
+						SetStatus(addressInfo.Address + ":30139: " + ex.Message);
 					}
 				}
 			}
@@ -319,7 +319,7 @@ namespace ModbusCommanderWattsOn2Plugin
 			FinderTableEntry info = (FinderTableEntry)table.SelectedRows[0].Tag;
 			// The selected row's index is read before the dialog opens, so the row removed
 			// afterwards is the one that was configured.
-			int count = table.SelectedRows[0].Index;
+			int rowIndex = table.SelectedRows[0].Index;
 			// Entries with missing fields cannot be configured, because the form would start from
 			// "(Unknown)" values.
 			if (info.Error != null && info.Error != "")
@@ -348,7 +348,7 @@ namespace ModbusCommanderWattsOn2Plugin
 			info.RespondingClient.UDP.Send(buf, size + 1, universalBroadcast);
 			// The row is removed; the acknowledgement reply leads to a new find, which adds the
 			// device back.
-			table.Rows.RemoveAt(count);
+			table.Rows.RemoveAt(rowIndex);
 		}
 
 		private void ConnectButton_Click(object sender, EventArgs e)
@@ -406,7 +406,7 @@ namespace ModbusCommanderWattsOn2Plugin
 					FinderTableEntry info = (FinderTableEntry)row.Tag;
 					// The blink is sent straight to the device's IP, from the socket that received
 					// its reply.
-					info.RespondingClient.UDP.Send(blinkCommand, 9, new IPEndPoint(IPAddress.Parse(info.IP), 30139));
+					info.RespondingClient.UDP.Send(blinkCommand, blinkCommand.Length, new IPEndPoint(IPAddress.Parse(info.IP), 30139));
 				}
 			}
 			catch (Exception ex)
@@ -442,7 +442,6 @@ namespace ModbusCommanderWattsOn2Plugin
 					IPEndPoint ep = null;
 					try
 					{
-						ep = null;
 						byte[] data = client.UDP.Receive(ref ep);
 						// Leaves out the last byte of the datagram. Outgoing messages end in a
 						// zero byte, and replies are read as if they do too. An empty datagram
@@ -587,12 +586,12 @@ namespace ModbusCommanderWattsOn2Plugin
 						}
 						if (root["ip"] != null && root["ip"].HasAttribute("interface"))
 						{
-							string i = root["ip"].Attributes["interface"].InnerText;
-							if (i.ToLowerInvariant() == "ethernet")
+							string interfaceName = root["ip"].Attributes["interface"].InnerText;
+							if (interfaceName.ToLowerInvariant() == "ethernet")
 							{
 								info.Interface = "Ethernet";
 							}
-							else if (i.ToLowerInvariant() == "wifi")
+							else if (interfaceName.ToLowerInvariant() == "wifi")
 							{
 								info.Interface = "Wi-Fi";
 							}
@@ -600,7 +599,7 @@ namespace ModbusCommanderWattsOn2Plugin
 							{
 								// A fixed en-US culture with no user overrides keeps the
 								// title-casing the same whatever the user's locale.
-								info.Interface = new CultureInfo("en-us", useUserOverride: false).TextInfo.ToTitleCase(i);
+								info.Interface = new CultureInfo("en-us", useUserOverride: false).TextInfo.ToTitleCase(interfaceName);
 							}
 						}
 						else
@@ -631,9 +630,7 @@ namespace ModbusCommanderWattsOn2Plugin
 							if (SameDevice((FinderTableEntry)row.Tag, info))
 							{
 								updated = true;
-								DataGridViewRow dataGridViewRow = row;
-								string[] values = info.ToFieldArray();
-								dataGridViewRow.SetValues(values);
+								row.SetValues(info.ToFieldArray());
 								row.Tag = info;
 								// A complete reply clears the error of an earlier incomplete one.
 								if (info.Error != null && info.Error != "")
@@ -649,9 +646,7 @@ namespace ModbusCommanderWattsOn2Plugin
 						}
 						if (!updated)
 						{
-							DataGridViewRowCollection rows = table.Rows;
-							string[] values = info.ToFieldArray();
-							int index = rows.Add(values);
+							int index = table.Rows.Add(info.ToFieldArray());
 							table.Rows[index].Tag = info;
 							if (info.Error != null && info.Error != "")
 							{
@@ -686,7 +681,7 @@ namespace ModbusCommanderWattsOn2Plugin
 		/// </summary>
 		private bool SameDevice(FinderTableEntry e1, FinderTableEntry e2)
 		{
-			if (!(e1.MAC == e2.MAC) && !(e1.IP == e2.IP))
+			if (e1.MAC != e2.MAC && e1.IP != e2.IP)
 			{
 				if (e1.CloudID != null && e2.CloudID != null)
 				{
@@ -704,7 +699,7 @@ namespace ModbusCommanderWattsOn2Plugin
 		{
 			try
 			{
-				client.UDP.Send(datagram, 8, ep);
+				client.UDP.Send(findCommand, findCommand.Length, ep);
 			}
 			catch (Exception ex)
 			{
