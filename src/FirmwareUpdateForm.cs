@@ -641,19 +641,19 @@ namespace ModbusCommanderWattsOn2Plugin
                 if (RegisterChanged != null)
                     RegisterChanged(this, settingsWrite);
                 // Also change our own serial settings.
-                var write = new SettingsChangedEventArgs(
+                var changes = new SettingsChangedEventArgs(
                     "BaudRate", 230400,
                     "Parity", System.IO.Ports.Parity.None,
                     "StopBits", System.IO.Ports.StopBits.One
                 );
                 // Issued after the device write and before the reboot command, so the reboot
                 // command follows the host's switch to 230.4k.
-                api.ReloadModbusSettings(write);
+                api.ReloadModbusSettings(changes);
             }
             UpdateStatus("Rebooting device in bootloader mode...");
-            var write2 = new RegisterWrite(new RegisterDefinition(0x60A, 0x03), new ushort[] { 0xB001 });
+            var rebootWrite = new RegisterWrite(new RegisterDefinition(0x60A, 0x03), new ushort[] { 0xB001 });
             if (RegisterChanged != null)
-                RegisterChanged(this, write2);
+                RegisterChanged(this, rebootWrite);
         }
 
         /// <summary>
@@ -686,14 +686,14 @@ namespace ModbusCommanderWattsOn2Plugin
             if (FastMode && fastModeInitialSettings != null)
             {
                 // New settings are in EEPROM.
-                var write = new SettingsChangedEventArgs(
+                var changes = new SettingsChangedEventArgs(
                     "BaudRate", fastModeInitialSettings[1] > 230 ? fastModeInitialSettings[1] : fastModeInitialSettings[1] * 1000,
                     "Parity", fastModeInitialSettings[2] == 0 ? Parity.None : (fastModeInitialSettings[2] == 1 ? Parity.Odd : Parity.Even),
                     "StopBits", fastModeInitialSettings[3] == 1 ? StopBits.One : StopBits.Two
                 );
                 // Host settings are switched only after the reboot write has been issued, so that
                 // write still goes out at the fast rate.
-                api.ReloadModbusSettings(write);
+                api.ReloadModbusSettings(changes);
             }
         }
 
