@@ -36,7 +36,7 @@ namespace ModbusCommanderWattsOn2Plugin {
 			panel.WrapContents = false;
 			panel.Dock = DockStyle.Fill;
 			Controls.Add(panel);
-			SizeChanged += TableModbusForm_SizeChanged;
+			SizeChanged += MultiTableModbusForm_SizeChanged;
 			Size = new Size(640, 480);
 		}
 		public MultiTableModbusForm(params TableConfig[] configs)
@@ -95,7 +95,7 @@ namespace ModbusCommanderWattsOn2Plugin {
 		}
 
 		// resize table when window is resized
-		void TableModbusForm_SizeChanged(object sender, EventArgs e) {
+		void MultiTableModbusForm_SizeChanged(object sender, EventArgs e) {
 			foreach(DataGridView table in tables) {
 				table.AutoResizeColumns();
 				// Sets each table's height to what it needs, so stacked tables show all rows
