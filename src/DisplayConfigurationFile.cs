@@ -73,14 +73,10 @@ namespace ModbusCommanderWattsOn2Plugin
 
 		public static void Save(string filename, DisplayConfigurationFile file)
 		{
-			string filenameActual;
-
-			filenameActual = filename;
-
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
 
-			using (XmlWriter stream = XmlWriter.Create(filenameActual, settings))
+			using (XmlWriter stream = XmlWriter.Create(filename, settings))
 			{
 				// The resolver has to match the one used in Load, or derived register types
 				// written here cannot be read back.

@@ -33,7 +33,7 @@ namespace ModbusCommanderWattsOn2Plugin {
                                 return "NaN";
                         }
                     }
-                    return this.Format((double)value);
+                    return this.Format(value);
                 } catch (Exception e) {
                     // Any formatting failure comes back as a FormatException that includes the
                     // value being formatted.

@@ -188,7 +188,7 @@ namespace ModbusCommanderWattsOn2Plugin
 						file.Read(temp, 0, r.Register.Length * 2);
 						ushort[] data = ToUshortArray(temp, 0, r.Register.Length * 2);
 
-						object val = e.DecodeObject(data, 0, (int)r.Register.Length);
+						object val = e.DecodeObject(data, 0, r.Register.Length);
 
 						if (val != null)
 							write_this = val.ToString();

@@ -136,12 +136,12 @@ namespace ModbusCommanderWattsOn2Plugin {
             
             // Resources are read from the assembly that holds WattsOn2DevicePlugin, so the MCM
             // maps must be embedded in that assembly.
-            Assembly _assembly = Assembly.GetAssembly(typeof(WattsOn2DevicePlugin));
+            Assembly assembly = Assembly.GetAssembly(typeof(WattsOn2DevicePlugin));
 
             // The resource name is built from the view name, so "Voltages" loads
             // "ModbusCommanderWattsOn2Plugin.Maps.MCM Voltages.xml"; renaming a view means
             // renaming the embedded file too.
-            using (IO.Stream stream = _assembly.GetManifestResourceStream("ModbusCommanderWattsOn2Plugin.Maps.MCM " + name + ".xml")) {
+            using (IO.Stream stream = assembly.GetManifestResourceStream("ModbusCommanderWattsOn2Plugin.Maps.MCM " + name + ".xml")) {
                 FixedViewForm form = new FixedViewForm();
                 SaveFile file = SaveFile.Load(stream);
 
